@@ -160,7 +160,7 @@ internal static class Downloader {
 
     private static readonly Uri DesktopRuntime = new Uri("https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/10.0.15/windowsdesktop-runtime-10.0.15-win-x86.exe");
     private static readonly Uri WebViewRuntime = new Uri("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
-    private static readonly Uri PackageUrl = new Uri("http://203.0.113.10:9999/wndlq/1.0.46/GALLAFEN%E4%B8%87%E8%83%BD%E7%99%BB%E5%BD%95%E5%99%A8.zip");
+    private static readonly Uri PackageUrl = new Uri(Environment.GetEnvironmentVariable("INSTALLER_PACKAGE_URL") ?? "http://203.0.113.10:9999/wndlq/1.0.46/GALLAFEN%E4%B8%87%E8%83%BD%E7%99%BB%E5%BD%95%E5%99%A8.zip");
 
     private static async Task Download(HttpClient client, Uri url, string path, long limit, string stage, int start, int end, IProgress<InstallProgress> progress) {
         HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
