@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Threading.Tasks;
 using System.IO.Compression;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -68,11 +69,13 @@ internal sealed class DownloadWindow : Form
         Controls.Add(panel);
 
         var brand = new PictureBox { Bounds = new Rectangle(24, 14, 198, 66), SizeMode = PictureBoxSizeMode.Zoom };
+        Image copy;
         using (var brandImage = Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.png"))
         using (var source = Image.FromStream(brandImage))
-            brand.Image = new Bitmap(source);
-        // The copied bitmap belongs to this window, so it is freed along with the PictureBox.
-        brand.Disposed += delegate { brand.Image.Dispose(); };
+            brand.Image = copy = new Bitmap(source);
+        // The copied bitmap belongs to this window, so it is freed along with the PictureBox. It is
+        // held here because Mono's PictureBox clears its Image before raising Disposed.
+        brand.Disposed += delegate { copy.Dispose(); };
         panel.Controls.Add(brand);
         var title = MakeLabel(panel, "万能登录器安装", 24, 84, 394, 38, 19, Gold);
         title.Font = new Font(title.Font, FontStyle.Bold);
@@ -198,6 +201,9 @@ internal sealed class DownloadWindow : Form
         }
         catch (Exception exception)
         {
+            // A failure can end the install before the reports it already posted have run. Yielding
+            // posts the rest of this handler behind them, so none of them overwrites the error.
+            await Task.Yield();
             stage.Text = "安装尚未完成";
             detail.Text = exception.Message;
             action.Text = "重试";
