@@ -98,16 +98,12 @@ internal static class Downloader {
             await EnsureRuntime(files, release, progress);
             progress.Report(new InstallProgress("正在打开万能登录器", "", 99));
             await Task.Run(() => CommitFiles(files, destination));
-            Process launcher = null;
-            try {
-                launcher = Process.Start(new ProcessStartInfo(Path.Combine(destination, EntryName)) {
-                    WorkingDirectory = destination,
-                    UseShellExecute = true
-                });
+            using (Process launcher = Process.Start(new ProcessStartInfo(Path.Combine(destination, EntryName)) {
+                WorkingDirectory = destination,
+                UseShellExecute = true
+            })) {
                 if (launcher == null) throw new IOException("文件已安装，Windows 未返回登录器进程。请从安装位置打开。");
                 if (!await Task.Run(() => HasLauncherWindow(launcher, destination))) throw new IOException("文件已安装，但未检测到大厅窗口。请查看登录器提示或从安装目录手动打开。");
-            } finally {
-                if (launcher != null) launcher.Dispose();
             }
             string shortcut = CreateDesktopShortcut(destination);
             progress.Report(new InstallProgress("安装完成，已启动万能登录器", "桌面快捷方式：" + Path.GetFileNameWithoutExtension(shortcut), 100));
@@ -163,8 +159,7 @@ internal static class Downloader {
     private static readonly Uri PackageUrl = new Uri(Environment.GetEnvironmentVariable("INSTALLER_PACKAGE_URL") ?? "http://203.0.113.10:9999/wndlq/1.0.46/GALLAFEN%E4%B8%87%E8%83%BD%E7%99%BB%E5%BD%95%E5%99%A8.zip");
 
     private static async Task Download(HttpClient client, Uri url, string path, long limit, string stage, int start, int end, IProgress<InstallProgress> progress) {
-        HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-        using (response) {
+        using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
             response.EnsureSuccessStatusCode();
             // A missing Content-Length counts as 0. The limit is then enforced only while reading,
             // and the final length check is skipped.
@@ -184,8 +179,7 @@ internal static class Downloader {
                     Task<int> read = source.ReadAsync(buffer, 0, buffer.Length);
                     // Each read gets its own 30 s window, so a slow but steady download never
                     // times out, while a read that stalls for 30 s aborts the download.
-                    Task<Task> timeout = Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(30)));
-                    if (await timeout == read) {
+                    if (await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(30))) == read) {
                         int bytes = await read;
                         if (bytes == 0) break;
                         received += bytes;
