@@ -358,7 +358,7 @@ internal static class Downloader {
         }
         if (status == DorviZa.RuntimeProbeStatus.UnsupportedWindows) throw new IOException("大厅需要 Windows 10 2004 或更新版本。");
         if (status == DorviZa.RuntimeProbeStatus.WebViewMissing || status == DorviZa.RuntimeProbeStatus.WebViewFailed) throw new IOException("大厅无法创建 WebView2 窗口。请检查 Microsoft Edge WebView2 运行时和当前用户的工作目录权限。");
-        if ((int)status != 0) throw new IOException("大厅运行环境启动失败（错误代码 0x" + ((int)status).ToString("X8") + "）。");
+        if (status != DorviZa.RuntimeProbeStatus.Ready) throw new IOException("大厅运行环境启动失败（错误代码 0x" + ((int)status).ToString("X8") + "）。");
     }
 
     private static bool NeedsDesktop(DorviZa.RuntimeProbeStatus status) {
