@@ -79,10 +79,10 @@ internal static class Downloader {
         // The staging folder sits beside the destination, on the same volume, so that CommitFiles
         // can use Directory.Move, which cannot move across volumes. It is removed in the finally
         // below whether or not the install succeeds.
-        string release = Path.Combine(Path.GetDirectoryName(destination), ".gallafen-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(release);
+        string staging = Path.Combine(Path.GetDirectoryName(destination), ".gallafen-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(staging);
         try {
-            string zip = Path.Combine(release, "launcher.zip"), files = Path.Combine(release, "files");
+            string zip = Path.Combine(staging, "launcher.zip"), files = Path.Combine(staging, "files");
             // Redirects are off, so the package can come only from the fixed URL.
             HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false };
             using (HttpClient client = new HttpClient(handler)) {
@@ -95,7 +95,7 @@ internal static class Downloader {
             // The runtime probe runs the entry from the staging copy, so a failed runtime install
             // leaves the destination untouched. Files are committed only after the probe reports
             // status 0.
-            await EnsureRuntime(files, release, progress);
+            await EnsureRuntime(files, staging, progress);
             progress.Report(new InstallProgress("正在打开万能登录器", "", 99));
             await Task.Run(() => CommitFiles(files, destination));
             using (Process launcher = Process.Start(new ProcessStartInfo(Path.Combine(destination, EntryName)) {
@@ -111,7 +111,7 @@ internal static class Downloader {
             // Cleanup failures are swallowed so they do not replace the exception that ended the
             // install.
             try {
-                Directory.Delete(release, true);
+                Directory.Delete(staging, true);
             } catch (IOException) {
             } catch (UnauthorizedAccessException) {
             }
@@ -244,17 +244,17 @@ internal static class Downloader {
         Type shellType = Type.GetTypeFromProgID("WScript.Shell");
         if (shellType == null) throw new IOException("已启动登录器，但 Windows 快捷方式服务不可用。");
         string target = Path.Combine(destination, EntryName);
-        string versioned = Path.Combine(desktop, Path.ChangeExtension(EntryName, ".lnk"));
+        string shortcut = Path.Combine(desktop, Path.ChangeExtension(EntryName, ".lnk"));
         dynamic shell = Activator.CreateInstance(shellType);
         try {
             // An existing shortcut with the plain name is reused only if it already points here.
             // Otherwise the versioned name is used, and a different shortcut under that name is
             // never overwritten.
-            if (File.Exists(versioned)) {
-                if (ShortcutMatches(shell, versioned, target, destination)) return versioned;
-                versioned = Path.Combine(desktop, Path.GetFileNameWithoutExtension(EntryName) + " " + ReleaseVersion + ".lnk");
-                if (File.Exists(versioned)) {
-                    if (ShortcutMatches(shell, versioned, target, destination)) return versioned;
+            if (File.Exists(shortcut)) {
+                if (ShortcutMatches(shell, shortcut, target, destination)) return shortcut;
+                shortcut = Path.Combine(desktop, Path.GetFileNameWithoutExtension(EntryName) + " " + ReleaseVersion + ".lnk");
+                if (File.Exists(shortcut)) {
+                    if (ShortcutMatches(shell, shortcut, target, destination)) return shortcut;
                     throw new IOException("已启动登录器，但桌面已存在同名的其他快捷方式。");
                 }
             }
@@ -275,8 +275,8 @@ internal static class Downloader {
                 }
                 if (!ShortcutMatches(shell, temporary, target, destination))
                     throw new IOException("已启动登录器，但桌面快捷方式读回失败。");
-                File.Move(temporary, versioned);
-                return versioned;
+                File.Move(temporary, shortcut);
+                return shortcut;
             } finally {
                 if (File.Exists(temporary)) File.Delete(temporary);
             }
@@ -322,14 +322,14 @@ internal static class Downloader {
         return true;
     }
 
-    private static async Task EnsureRuntime(string files, string stage, IProgress<InstallProgress> progress) {
+    private static async Task EnsureRuntime(string files, string staging, IProgress<InstallProgress> progress) {
         progress.Report(new InstallProgress("正在检查运行环境", "", 82));
-        DorviZa.RuntimeProbeStatus status = await Task.Run(() => ProbeRuntime(files, stage));
+        DorviZa.RuntimeProbeStatus status = await Task.Run(() => ProbeRuntime(files, staging));
         using (HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = true })
         using (HttpClient client = new HttpClient(handler)) {
             client.Timeout = TimeSpan.FromSeconds(60);
             if (NeedsDesktop(status)) {
-                string runtime = Path.Combine(stage, "windowsdesktop-runtime-x86.exe");
+                string runtime = Path.Combine(staging, "windowsdesktop-runtime-x86.exe");
                 await Download(client, DesktopRuntime, runtime, 128L * 1024 * 1024, "正在下载 .NET 10 桌面运行时（x86）", 82, 89, progress);
                 // The desktop runtime comes from a fixed versioned URL and is pinned by SHA-512.
                 using (SHA512 hash = SHA512.Create()) if (!MatchesHash(runtime, DesktopHash, hash))
@@ -340,11 +340,11 @@ internal static class Downloader {
                 CheckInstaller(code, ".NET 桌面运行时");
                 // The probe is repeated so the WebView2 step and the final checks below see the
                 // state after the install.
-                status = await Task.Run(() => ProbeRuntime(files, stage));
+                status = await Task.Run(() => ProbeRuntime(files, staging));
                 if (NeedsDesktop(status)) throw new IOException("大厅仍无法加载 .NET 10 桌面运行时（x86）。");
             }
             if (status == DorviZa.RuntimeProbeStatus.WebViewMissing) {
-                string runtime = Path.Combine(stage, "MicrosoftEdgeWebview2Setup.exe");
+                string runtime = Path.Combine(staging, "MicrosoftEdgeWebview2Setup.exe");
                 await Download(client, WebViewRuntime, runtime, 16L * 1024 * 1024, "正在下载 WebView2 运行时", 90, 95, progress);
                 // No hash is pinned for this download. Instead the Authenticode signature must
                 // verify and the signer name must match.
@@ -353,7 +353,7 @@ internal static class Downloader {
                 progress.Report(new InstallProgress("正在安装 WebView2 运行时", "", 95));
                 int code = await Task.Run(() => RunInstaller(runtime, "/silent /install"));
                 CheckInstaller(code, "WebView2 运行时");
-                status = await Task.Run(() => ProbeRuntime(files, stage));
+                status = await Task.Run(() => ProbeRuntime(files, staging));
             }
         }
         if (status == DorviZa.RuntimeProbeStatus.UnsupportedWindows) throw new IOException("大厅需要 Windows 10 2004 或更新版本。");
@@ -365,8 +365,8 @@ internal static class Downloader {
         return status == DorviZa.RuntimeProbeStatus.DesktopHostMissing || status == DorviZa.RuntimeProbeStatus.DesktopFrameworkMissing;
     }
 
-    private static DorviZa.RuntimeProbeStatus ProbeRuntime(string files, string stage) {
-        string result = Path.Combine(stage, "probe-" + Guid.NewGuid().ToString("N"));
+    private static DorviZa.RuntimeProbeStatus ProbeRuntime(string files, string staging) {
+        string result = Path.Combine(staging, "probe-" + Guid.NewGuid().ToString("N"));
         ProcessStartInfo start = new ProcessStartInfo(Path.Combine(files, EntryName), "--probe-runtime \"" + result + "\"") {
             WorkingDirectory = files,
             UseShellExecute = false,
