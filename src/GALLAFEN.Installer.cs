@@ -110,9 +110,9 @@ internal sealed class DownloadWindow : Form
         };
     }
 
-    private static Label MakeLabel(Control parent, string text, int x, int y, int width, int height, int font, Color color)
+    private static Label MakeLabel(Control parent, string text, int x, int y, int width, int height, int fontSize, Color color)
     {
-        var label = new Label { Text = text, Bounds = new Rectangle(x, y, width, height), ForeColor = color, Font = new Font("Microsoft YaHei UI", font), TextAlign = ContentAlignment.MiddleLeft };
+        var label = new Label { Text = text, Bounds = new Rectangle(x, y, width, height), ForeColor = color, Font = new Font("Microsoft YaHei UI", fontSize), TextAlign = ContentAlignment.MiddleLeft };
         parent.Controls.Add(label);
         return label;
     }
